@@ -37,8 +37,9 @@ namespace Keysystems.WCF.UploadService.Client
             while (File.Exists(PathOf(link)))
                 link.FileName = string.Format("{0}_{1}", DateTime.Now.Ticks, name);
 
-            Directory.CreateDirectory(Path.GetDirectoryName(PathOf(link)));
-            File.Copy(localFile, PathOf(link));
+            string path = PathOf(link);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.Copy(localFile, path);
             return link.ToString();
         }
 
