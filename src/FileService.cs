@@ -69,19 +69,20 @@ namespace NorveVia
                         Directory.CreateDirectory( real_path );
                 }
 
-                // Создаем уникальное имя
+                // Создаем файл с уникальным именем; файл, созданный параллельным запросом, не перезаписывается
                 string new_file;
                 do
                 {
                     new_file = string.Format( @"{0}\{1}_{2}", real_path, DateTime.Now.Ticks, file_name );
-                }
-                while( File.Exists( new_file ) );
 
-                if( !IsInsideBase( path, new_file ) )
-                    throw new ArgumentException( "Недопустимое имя файла" );
+                    if( !IsInsideBase( path, new_file ) )
+                        throw new ArgumentException( "Недопустимое имя файла" );
+
+                    fs = Utils.CreateNewFile( new_file );
+                }
+                while( fs == null );
 
                 // Записываем в файл
-                fs = File.Create( new_file );
                 int count = data == null ? 0 : data.Length;
                 fs.Write( data, 0, count );
                

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.IO;
 using System.Web;
 
 namespace NorveVia
@@ -18,6 +19,11 @@ namespace NorveVia
         /// Базовый каталог для сохранения файлов, если он не задан в конфигурационном файле или в загружаемом имени файла
         /// </summary>
         public const string DEFAULT_DIR_SETTING = "DefaultDir";
+
+        /// <summary>
+        /// HRESULT ошибки "файл уже существует" (ERROR_FILE_EXISTS).
+        /// </summary>
+        private const int FILE_EXISTS_HRESULT = unchecked((int)0x80070050);
 
         /// <summary>
         /// Получить значение настройки из конфигурации сервиса.
@@ -44,6 +50,23 @@ namespace NorveVia
             }
 
             return items[0];
+        }
+
+        /// <summary>
+        /// Создает файл, только если его еще нет: проверка и создание выполняются одной операцией.
+        /// </summary>
+        /// <param name="path">Путь к файлу.</param>
+        /// <returns>Поток созданного файла или null, если файл уже существует.</returns>
+        public static FileStream CreateNewFile(string path)
+        {
+            try
+            {
+                return new FileStream(path, FileMode.CreateNew);
+            }
+            catch (IOException e) when (e.HResult == FILE_EXISTS_HRESULT)
+            {
+                return null;
+            }
         }
     }
 }

@@ -154,6 +154,7 @@ namespace NorveVia
                 if (!success)
                 {
                     err_flag = 1;
+                    File.Delete(tmpName);
                     string errText = "Ошибка загрузки файла из WCF сервиса.";
                     Logger.Error(errText);
                     return Encoding.UTF8.GetBytes(errText);
@@ -176,17 +177,21 @@ namespace NorveVia
 
         #region Utils
 
+        // Создает пустой временный файл с уникальным именем, чтобы параллельный запрос не получил то же имя.
         private static string MakeTempFile(string fileName)
         {
             string tdir = HttpContext.Current.Server.MapPath(TEMP_DIR);
             string tfile;
             string rand_part = "";
+            FileStream fs;
             do
             {
                 tfile = string.Format("{0}\\{1}{2}", tdir, rand_part, fileName);
                 rand_part = string.Format("{0}_", DateTime.Now.Ticks);
+                fs = Utils.CreateNewFile(tfile);
             }
-            while (File.Exists(tfile));
+            while (fs == null);
+            fs.Close();
             return tfile;
         }
 

@@ -102,6 +102,25 @@ namespace NorveVia.Tests
             return (r.Element(Ns + "UploadFileResult").Value, (int)r.Element(Ns + "err_flag"));
         }
 
+        /// <summary>
+        /// Загружает count разных файлов под одним именем одновременно; возвращает данные каждого и ответ на них.
+        /// </summary>
+        public (byte[] Data, string Result, int Flag)[] UploadAtOnce(string name, int count)
+        {
+            var answers = new (byte[] Data, string Result, int Flag)[count];
+            var start = new Barrier(count);
+            var threads = Enumerable.Range(0, count).Select(i => new Thread(() =>
+            {
+                byte[] data = Encoding.UTF8.GetBytes(i + " " + Guid.NewGuid());
+                start.SignalAndWait();
+                var (result, flag) = Upload(name, data);
+                answers[i] = (data, result, flag);
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            return answers;
+        }
+
         public (string[] Results, byte[] Flags) UploadMulti(string[] names, byte[][] files)
         {
             XElement r = Call("UploadMultiFile", ("fNames", names), ("filesData", files));

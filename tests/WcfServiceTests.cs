@@ -27,6 +27,14 @@ namespace NorveVia.Tests
             Assert.Equal(0, flag);
             Assert.Matches(@"^default\\" + today + @"\\(\d+_)?report\.txt$", link);
             Assert.Equal(data, File.ReadAllBytes(Site.OnDisk(site.Store, link)));
+
+            // Одновременные загрузки под одним именем не делят временный файл
+            for (int burst = 0; burst < 3; burst++)
+                foreach (var (sent, stored, uploaded) in site.UploadAtOnce("report.txt", 100))
+                {
+                    Assert.Equal(0, uploaded);
+                    Assert.Equal(sent, File.ReadAllBytes(Site.OnDisk(site.Store, stored)));
+                }
             Assert.Equal(new[] { ".gitkeep" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(site.Dir, "temp")), Path.GetFileName));
         }
 
@@ -63,6 +71,7 @@ namespace NorveVia.Tests
             Assert.Equal(1, flag);
             Assert.Equal("Ошибка загрузки файла из WCF сервиса.", Encoding.UTF8.GetString(bytes));
             Assert.Equal(errors + 1, site.LoggedErrors().Length);
+            Assert.Equal(new[] { ".gitkeep" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(site.Dir, "temp")), Path.GetFileName));
         }
 
         [Fact]
