@@ -84,7 +84,7 @@ namespace NorveVia
 
                 // Записываем в файл
                 int count = data == null ? 0 : data.Length;
-                fs.Write( data, 0, count );
+                fs.Write( data ?? new byte[0], 0, count );
                
                 // В ответе надо отправлять только тот участок пути, который не относиться к директрии на диске
                 err_flag = 0;

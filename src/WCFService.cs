@@ -90,9 +90,15 @@ namespace NorveVia
                         UserName = link.ToString()
                     };
 
-                    string fn = client.UploadFile(tmpName, true, false);
-
-                    File.Delete(tmpName);
+                    string fn;
+                    try
+                    {
+                        fn = client.UploadFile(tmpName, true, false);
+                    }
+                    finally
+                    {
+                        File.Delete(tmpName);
+                    }
 
                     return fn;
                 }
@@ -202,7 +208,7 @@ namespace NorveVia
             using (FileStream fs = File.Create(tmp))
             {
                 int count = data == null ? 0 : data.Length;
-                fs.Write(data, 0, count);
+                fs.Write(data ?? new byte[0], 0, count);
                 fs.Close();
             }
             return tmp;
