@@ -153,6 +153,14 @@ namespace NorveVia.Tests
         }
 
         /// <summary>
+        /// Имена файлов во временной папке сайта (temp/).
+        /// </summary>
+        public string[] TempFiles()
+        {
+            return Array.ConvertAll(Directory.GetFiles(Path.Combine(Dir, "temp")), Path.GetFileName);
+        }
+
+        /// <summary>
         /// Путь на диске по имени, которое вернул сервис (с \ в качестве разделителя).
         /// </summary>
         public static string OnDisk(string dir, string name)

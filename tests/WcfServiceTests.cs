@@ -35,7 +35,7 @@ namespace NorveVia.Tests
                     Assert.Equal(0, uploaded);
                     Assert.Equal(sent, File.ReadAllBytes(Site.OnDisk(site.Store, stored)));
                 }
-            Assert.Equal(new[] { ".gitkeep" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(site.Dir, "temp")), Path.GetFileName));
+            Assert.Equal(new[] { ".gitkeep" }, site.TempFiles());
         }
 
         [Fact]
@@ -71,7 +71,7 @@ namespace NorveVia.Tests
             Assert.Equal(1, flag);
             Assert.Equal("Ошибка загрузки файла из WCF сервиса.", Encoding.UTF8.GetString(bytes));
             Assert.Equal(errors + 1, site.LoggedErrors().Length);
-            Assert.Equal(new[] { ".gitkeep" }, Array.ConvertAll(Directory.GetFiles(Path.Combine(site.Dir, "temp")), Path.GetFileName));
+            Assert.Equal(new[] { ".gitkeep" }, site.TempFiles());
         }
 
         [Fact]
